@@ -60,8 +60,8 @@ namespace Obrotro.RedirectionManager.Tests
             Assert.Equal(FlashFeatureState.On, flash.RetrieveSettings().Get().FeatureState);
 
             host.Execute("remove 1 Flash");
-            Assert.True(WaitFor(() => !((IManager)flash).IsActive()));
-            Assert.Contains("OnStatusChanged 1 Flash False", output.ToString());
+            Assert.True(WaitFor(() => output.ToString().Contains("OnStatusChanged 1 Flash False")));
+            Assert.False(((IManager)flash).IsActive());
             Assert.Null(flash.RetrieveSettings().Get().DownloadURL);
             Assert.False(flash.StoreSettings(settings));
         }

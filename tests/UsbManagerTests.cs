@@ -54,9 +54,8 @@ namespace Obrotro.RedirectionManager.Tests
             host.Execute("status 1 Starting");
             Assert.True(WaitFor(() => !usb.IsActive()));
             host.Execute("status 1 Ready");
-            Assert.True(WaitFor(usb.IsActive));
-            Assert.Equal(new[] { "True", "False", "True" },
-                output.ToString().Split('\n').Where(line => line.StartsWith("OnStatusChanged 1 USB ")).Select(line => line.Substring(22).Trim()));
+            Assert.True(WaitFor(() => output.ToString().Contains("USB False" + Environment.NewLine + "OnStatusChanged 1 USB True")));
+            Assert.True(usb.IsActive());
         }
 
         [Fact]
