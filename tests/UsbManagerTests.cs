@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 
+using ClientHost;
 using Obrotro.RedirectionManager.COM;
 using Obrotro.RedirectionManager.Manager.Access;
 using Obrotro.RedirectionManager.Manager.Usb;
@@ -153,7 +155,19 @@ namespace Obrotro.RedirectionManager.Tests
         {
             IUsbManager usb = Add<IUsbManager>(1, ManagerCategory.USB);
             host.Execute("notify 1");
-            host.Execute("remove 1 USB");
+            // The stand-in answers under its session lock, so holding that lock keeps ListDevices
+            // waiting while the manager stops.
+            object sessions = typeof(Host).GetField("sessions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host);
+            IUsbDevice[] waited = new IUsbDevice[0];
+            Thread waiter = new Thread(() => waited = usb.ListDevices()) { IsBackground = true };
+            lock (sessions)
+            {
+                waiter.Start();
+                Assert.True(WaitFor(() => (waiter.ThreadState & ThreadState.WaitSleepJoin) != 0));
+                host.Execute("remove 1 USB");
+            }
+            Assert.True(waiter.Join(5000));
+            Assert.Null(waited);
             Assert.Contains("OnStatusChanged 1 USB False", output.ToString());
             Assert.Contains("OnStopped 1 USB", output.ToString());
             Assert.Contains("InsertNotification 1 disposed", output.ToString());

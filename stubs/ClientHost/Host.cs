@@ -329,17 +329,17 @@ namespace ClientHost
         void Serve(int session, string channelName, NamedPipeServerStream server)
         {
             server.WaitForConnection();
-            if (channelName == "CTXGUSB")
-            {
-                lock (usbChannels)
-                {
-                    usbChannels[session] = server;
-                }
-                Send(server, "<USBDriverStatus>Ready</USBDriverStatus>");
-            }
             BinaryReader reader = new BinaryReader(server);
             try
             {
+                if (channelName == "CTXGUSB")
+                {
+                    lock (usbChannels)
+                    {
+                        usbChannels[session] = server;
+                    }
+                    Send(server, "<USBDriverStatus>Ready</USBDriverStatus>");
+                }
                 while (true)
                 {
                     XmlDocument message = new XmlDocument();

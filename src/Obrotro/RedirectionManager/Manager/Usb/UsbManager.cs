@@ -554,11 +554,14 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             
             var cmd = new StringBuilder("<USBInsertionAction>");
 
-            if (InsertDeviceListData != null && InsertDeviceListData.Length > 0)
+            // Works on the list as it stands now, so a new insertion arriving meanwhile is neither
+            // indexed here nor cleared unanswered.
+            UsbDevice[] devices = InsertDeviceListData;
+            if (devices != null && devices.Length > 0)
             {
-                for (int i = 0; i < InsertDeviceListData.Length; i++)
+                for (int i = 0; i < devices.Length; i++)
                 {
-                    UsbDevice device = InsertDeviceListData[i];
+                    UsbDevice device = devices[i];
                     cmd.Append(device.Attach ? "<USBDeviceAttach>" : "<USBDeviceRelease>");
                     cmd.Append("<DeviceID>");
                     cmd.Append(SecurityElement.Escape(device.DeviceId));
@@ -567,9 +570,9 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
                     // The list is cleared after sending so the same insertion is never answered
                     // twice.
-                    InsertDeviceListData[i] = null;
+                    devices[i] = null;
                 }
-                InsertDeviceListData = null;
+                Interlocked.CompareExchange(ref InsertDeviceListData, null, devices);
             }
             cmd.Append("</USBInsertionAction>");
 
@@ -602,9 +605,16 @@ namespace Obrotro.RedirectionManager.Manager.Usb
         public override void Stop()
         {
             CdfLogger.TraceEntryExitLog("UsbManager::Stop : Entry");
-            // Marks the manager inactive without pulsing waiters, unlike PipeStateChange.
+            // Marks the manager inactive and, as PipeStateChange does, wakes callers waiting in
+            // ListDevices or RetrieveSettings.
             isActive = false;
             OnStatusActiveChanged();
+            Monitor.Enter(DeviceListLock);
+            Monitor.Pulse(DeviceListLock);
+            Monitor.Exit(DeviceListLock);
+            Monitor.Enter(SettingsData);
+            Monitor.Pulse(SettingsData);
+            Monitor.Exit(SettingsData);
             OnStopped();
             base.Stop();
             CdfLogger.TraceEntryExitLog("UsbManager::Stop : Exit");
