@@ -286,7 +286,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
 
                     default:
                         // Logs the whole message, since the tag alone may not show what arrived.
-                        CdfLogger.TraceError("UsbManager::ProcessData : unknown tag {0}", System.Text.Encoding.UTF8.GetString(data));
+                        CdfLogger.TraceError("UsbManager::ProcessData : unknown tag {0}", Encoding.UTF8.GetString(data));
                         break;
                 }
             }
@@ -576,8 +576,7 @@ namespace Obrotro.RedirectionManager.Manager.Usb
             }
             cmd.Append("</USBInsertionAction>");
 
-            byte[] cmdBytes = Encoding.UTF8.GetBytes(cmd.ToString());
-            TransmitData(cmdBytes);
+            TransmitData(Encoding.UTF8.GetBytes(cmd.ToString()));
 
             CdfLogger.TraceEntryExitLog("UsbManager::SendInsertList : Exit");
 
